@@ -76,7 +76,7 @@ public class KNmIxtimTests : IDisposable
     static readonly Dictionary<string, Func<KNmIxtim, object>> Llamadas = new Dictionary<string, Func<KNmIxtim, object>>
     {
         { "AS_ApplyUpdates", k => { int n; object o = "o"; return k.AS_ApplyUpdates("P", "d", 0, out n, ref o) == DBNull.Value ? o : null; } },
-        { "AS_GetRecords", k => { int n; object p = DBNull.Value, o = "o"; return k.AS_GetRecords("P", 1, out n, 0, null, ref p, ref o) + "|" + p; } },
+        { "AS_GetRecords", k => { int n; object p = 7, o = "o"; return k.AS_GetRecords("P", 1, out n, 0, null, ref p, ref o) + "|" + p; } },
         { "AS_DataRequest", k => k.AS_DataRequest("P", DBNull.Value) },
         { "AS_GetProviderNames", k => k.AS_GetProviderNames() },
         { "AS_GetParams", k => { object o = "o"; return k.AS_GetParams("P", ref o); } },
@@ -101,7 +101,7 @@ public class KNmIxtimTests : IDisposable
 
     static readonly Dictionary<string, object> Esperado = new Dictionary<string, object>
     {
-        { "AS_ApplyUpdates", "P:usuario" }, { "AS_GetRecords", "P::1[]|" }, { "EjecutarSQL", "usuario:1[a]" }, { "Progreso", "usuario" },
+        { "AS_ApplyUpdates", "P:usuario" }, { "AS_GetRecords", "P::1[7]|" }, { "EjecutarSQL", "usuario:1[a]" }, { "Progreso", "usuario" },
         { "AS_DataRequest", "P:1[]" }, { "AS_GetProviderNames", "Proveedores de usuario" }, { "AS_GetParams", "Parametros de P" }, { "AS_RowRequest", "fila:2" },
     };
 
@@ -124,10 +124,8 @@ public class KNmIxtimTests : IDisposable
     [Fact]
     public void ProgramLogin_DevuelveResultadoDatosYError()
     {
-        KNmIxtim k = new KNmIxtim();
-        k.Set_Appserver(direccion, Ruta);
         object datos; string error;
-        Assert.Equal(0, k.ProgramLogin(new object[] { "ana", "clave" }, out datos, out error));
+        Assert.Equal(0, servidor.ProgramLogin(new object[] { "ana", "clave" }, out datos, out error));
         Assert.Equal(new object[] { "Bienvenido ana" }, datos);
         Assert.Equal("", error);
     }
@@ -305,7 +303,7 @@ public class KNmIxtimTests : IDisposable
             {
                 string mensaje = Assert.Throws<COMException>(() => Llamadas[nombre](k)).Message;
                 if (nombre == "AS_Execute")
-                    Assert.DoesNotContain("Exception", mensaje);
+                    Assert.Equal(new CommunicationObjectFaultedException().Message, mensaje);
                 else
                 {
                     Assert.StartsWith("System.ServiceModel.CommunicationObjectFaultedException", mensaje);
@@ -352,36 +350,26 @@ public class KNmIxtimTests : IDisposable
         k.Set_Appserver(direccion, Ruta);
         foreach (string nombre in Llamadas.Keys.Where(n => n != "BuscarFechaServidor"))
             Assert.Equal("Sesion no iniciada", Assert.Throws<COMException>(() => Llamadas[nombre](k)).Message);
-    }
-
-    [Fact]
-    public void Errores_OtraExcepcionLlevaTipoYTexto()
-    {
         object datos; string error;
-        Assert.Equal("Specified cast is not valid.", Assert.Throws<COMException>(() => servidor.ProgramLogin("x", out datos, out error)).Message);
-        Action[] llamadas =
-        {
-            () => servidor.GenerarRMT("x"),
-            () => servidor.AsignaEmpresa("x"),
-            () => servidor.BuscarPathProgramaArreglo("x", "", "", "", out datos),
-            () => servidor.EjecutarSQL("x", out datos, out error),
-            () => servidor.Procesar("x", out datos, out error),
-            () => servidor.Progreso("x", out datos, out error),
-        };
-        foreach (Action llamada in llamadas)
-            Assert.StartsWith("System.InvalidCastException  ", Assert.Throws<COMException>(llamada).Message);
-        int n; object o = "o";
-        Assert.StartsWith("System.Runtime.Serialization.SerializationException", Assert.Throws<COMException>(() => servidor.AS_ApplyUpdates("P", new object[] { "a" }, 0, out n, ref o)).Message);
+        Assert.Equal(new IndexOutOfRangeException().Message, Assert.Throws<COMException>(() => k.ProgramLogin(new object[0], out datos, out error)).Message);
     }
 
     [Fact]
-    public void Dispose_CierraElCanalOLoAbortaSiFallo()
+    public void Dispose_CierraElCanalOLoAbortaSiFallo_YOtraExcepcionLlevaTipoYTexto()
     {
         servidor.Dispose();
-        Assert.Contains("ObjectDisposedException", Assert.Throws<COMException>(() => servidor.GenerarRMT(new object[0])).Message);
+        object datos; string error;
+        string cerrado = Assert.Throws<COMException>(() => servidor.ProgramLogin(new object[] { "u", "c" }, out datos, out error)).Message;
+        Assert.Contains("disposed", cerrado);
+        foreach (string nombre in Llamadas.Keys)
+        {
+            string mensaje = Assert.Throws<COMException>(() => Llamadas[nombre](servidor)).Message;
+            Assert.StartsWith("System.ObjectDisposedException", mensaje);
+            Assert.EndsWith(cerrado, mensaje);
+        }
         KNmIxtim k = Conectado("usuario");
         Faltar(k);
         k.Dispose();
-        Assert.Contains("ObjectDisposedException", Assert.Throws<COMException>(() => k.GenerarRMT(new object[0])).Message);
+        Assert.StartsWith("System.ObjectDisposedException", Assert.Throws<COMException>(() => Llamadas["GenerarRMT"](k)).Message);
     }
 }

@@ -71,7 +71,7 @@ namespace AppServer
         {
             Sesion();
             RecsOut = Params.Length;
-            return ProviderName + ":" + CommandText + ":" + Texto(Params);
+            return ProviderName + ":" + (CommandText ?? "null") + ":" + Texto(Params);
         }
 
         public object AS_DataRequest(string ProviderName, object[] Data)
