@@ -94,11 +94,11 @@ public class KNmIxtimTests : IDisposable
     };
 
     static readonly string[] ConReintentoPorTiempo = { "AS_ApplyUpdates", "AS_GetRecords", "EjecutarSQL", "Progreso" };
-    static readonly string[] ConReintento = ConReintentoPorTiempo.Concat(new[] { "AS_DataRequest", "AS_GetProviderNames", "AS_GetParams", "AS_RowRequest" }).ToArray();
 
     // Procesar answers 0 on a lost connection: ConexionPerdida_ProgramLoginYProcesarDevuelvenCero.
     static readonly IEnumerable<string> PierdenConexion = Llamadas.Keys.Where(n => n != "Procesar");
 
+    // What each call that retries on a lost connection answers after the reconnect.
     static readonly Dictionary<string, object> Esperado = new Dictionary<string, object>
     {
         { "AS_ApplyUpdates", "P:usuario" }, { "AS_GetRecords", "P::1[7]|" }, { "EjecutarSQL", "usuario:1[a]" }, { "Progreso", "usuario" },
@@ -297,7 +297,7 @@ public class KNmIxtimTests : IDisposable
             Reiniciar(); // a server takes few sessions, and each retry leaves one open
             KNmIxtim k = Conectado("usuario");
             Faltar(k);
-            if (ConReintento.Contains(nombre))
+            if (Esperado.ContainsKey(nombre))
                 Assert.Equal(Esperado[nombre], Llamadas[nombre](k));
             else
             {
