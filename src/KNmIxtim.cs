@@ -107,13 +107,8 @@ namespace KNmIxtimBD
             }
             catch (TimeoutException ex)
             {
-                InicializaServer();
-                object data3;
-                data3 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (data3 == null)
-                    return DBNull.Value;
-                else
-                    return data3;
+                // The server may already have applied the delta, so it is not sent again.
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -548,12 +543,8 @@ namespace KNmIxtimBD
             }
             catch (TimeoutException ex)
             {
-                InicializaServer();
-                object[] arri32;
-                object[] arrIn = (object[])pDataIN;
-                int result = com.EjecutarSQL(arrIn, out arri32, out pStError);
-                pDataOUT = arri32;
-                return result;
+                // The server may already have run the statement, so it is not sent again.
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {

@@ -93,7 +93,7 @@ public class KNmIxtimTests : IDisposable
         { "Progreso", k => { object d; string e; k.Progreso(new object[] { "a" }, out d, out e); return ((object[])d)[0]; } },
     };
 
-    static readonly string[] ConReintentoPorTiempo = { "AS_ApplyUpdates", "AS_GetRecords", "EjecutarSQL", "Progreso" };
+    static readonly string[] ConReintentoPorTiempo = { "AS_GetRecords", "Progreso" };
 
     // Procesar answers 0 on a lost connection: ConexionPerdida_ProgramLoginYProcesarDevuelvenCero.
     static readonly IEnumerable<string> PierdenConexion = Llamadas.Keys.Where(n => n != "Procesar");
