@@ -69,9 +69,12 @@ namespace KNmIxtimBD
 
         public void Set_Appserver(string valueA, string valueB) {
             g_valueA = valueA; g_valueB = valueB;
-            // Each call replaces the channel used by all operations. The values are kept for
-            // InicializaServer.
+            // Each call replaces the channel used by all operations and aborts the one before. The
+            // values are kept for InicializaServer.
+            ServiceReference.IKNmIxtimWCF anterior = com;
             com = new ServiceWrapper<ServiceReference.IKNmIxtimWCF>(valueA, valueB).Channel;
+            if (anterior != null)
+                ((IClientChannel)anterior).Abort();
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)

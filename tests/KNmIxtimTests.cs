@@ -294,7 +294,6 @@ public class KNmIxtimTests : IDisposable
     {
         foreach (string nombre in PierdenConexion)
         {
-            Reiniciar(); // a server takes few sessions, and each retry leaves one open
             KNmIxtim k = Conectado("usuario");
             Faltar(k);
             if (Esperado.ContainsKey(nombre))
