@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.ServiceModel;
 using Midas;
 using KactusDiscovery;
-using System.Timers;
 
 namespace KNmIxtimBD
 {
