@@ -447,9 +447,9 @@ namespace KNmIxtimBD
             try
             {
                 object[] ArrayPrograma = (object[])pArrPrograma;
-                object[] pADataOUT;
-                com.BuscarPathProgramaArreglo(ArrayPrograma, pStParams, pStTipUsua, pStCodUsua, out pADataOUT);
-                pDataOUT = pADataOUT;
+                object[] arrOut;
+                com.BuscarPathProgramaArreglo(ArrayPrograma, pStParams, pStTipUsua, pStCodUsua, out arrOut);
+                pDataOUT = arrOut;
             }
             catch (FaultException ex)
             {
@@ -524,10 +524,10 @@ namespace KNmIxtimBD
         {
             try
             {
-                object[] arri32Out;
+                object[] arrOut;
                 object[] arrIn = (object[])pDataIN;
-                int result = com.EjecutarSQL(arrIn, out arri32Out, out pStError);
-                pDataOUT = arri32Out;
+                int result = com.EjecutarSQL(arrIn, out arrOut, out pStError);
+                pDataOUT = arrOut;
                 return result;
             }
             catch (FaultException ex)
@@ -537,10 +537,10 @@ namespace KNmIxtimBD
             catch (CommunicationException ex)
             {
                 InicializaServer();
-                object[] arri32;
+                object[] arrOut;
                 object[] arrIn = (object[])pDataIN;
-                int result = com.EjecutarSQL(arrIn, out arri32, out pStError);
-                pDataOUT = arri32;
+                int result = com.EjecutarSQL(arrIn, out arrOut, out pStError);
+                pDataOUT = arrOut;
                 return result;
             }
             catch (TimeoutException ex)
