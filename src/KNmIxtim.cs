@@ -474,8 +474,7 @@ namespace KNmIxtimBD
             try
             {
                 object[] arrIn = (object[])pDataIN;
-                int result = com.GenerarRMT(arrIn);
-                return result;
+                return com.GenerarRMT(arrIn);
             }
             catch (FaultException ex)
             {
